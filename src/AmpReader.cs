@@ -10,8 +10,6 @@ using Microsoft.Win32;
 using PolicyExecutor;
 using Quartz;
 using System.Security.Principal;
-using Catapult;
-using CloudSAAS.GlobalUtilities;
 using System.Runtime.InteropServices;
 using System.Management;
 using DataProvider.Core;
@@ -279,8 +277,7 @@ namespace Bralalin
                 }
                 else
                 {
-                    RunspaceConfiguration rs = RunspaceConfiguration.Create();
-                    m_interactiveRSpace = RunspaceFactory.CreateRunspace(psHost, rs);
+                    m_interactiveRSpace = RunspaceFactory.CreateRunspace(psHost);
                     if (m_interactiveRSpace == null)
                     {
                         throw new Exception("Interactive Runsapce creatation failed");

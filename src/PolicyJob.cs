@@ -3,11 +3,11 @@ using DataProvider.Core;
 using log4net;
 using PolicyExecutor.PolicyExecutorExceptions;
 using Quartz;
-using Quartz.Job;
 using Quartz.Util;
 using System;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 
 using PSMD = PolicyExecutor;
 using Debug = System.Diagnostics.Debug;
@@ -18,13 +18,13 @@ using PolicyExecutionEngine;
 
 namespace Bralalin
 {
-    public class PolicyJob : IInterruptableJob
+    public class PolicyJob : IJob
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         AgentImpl policyExecuter = null;
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -65,6 +65,7 @@ namespace Bralalin
             {
                 log.Error("Execute Error executing job", e);
             }
+            return Task.CompletedTask;
         }
 
         private void getMachineStastics(IJobExecutionContext context)

@@ -346,10 +346,10 @@ namespace Bralalin
                 }
 
                 // If we know about this job it means its already been scheduled so we need to check to see if it has changed since then
-                if (JobManager.JobScheduler.CheckExists(key))
+                if (JobManager.JobScheduler.CheckExists(key).Result)
                 {
                     // This job already exists we need to determine if this schedule entry has been updated since it was last scheduled
-                    IJobDetail j = JobManager.JobScheduler.GetJobDetail(key);
+                    IJobDetail j = JobManager.JobScheduler.GetJobDetail(key).Result;
                     string jobid = (string)j.JobDataMap.Get("policyId");
 
                     // A one time job that is already scheduled needs no update
@@ -391,7 +391,7 @@ namespace Bralalin
                 log.Info("Current Schedules : ");
                 // Only jobs in the "policy" group are candidates, so other groups are never
                 // deleted here.
-                foreach (JobKey jKey in JobManager.JobScheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("policy")))
+                foreach (JobKey jKey in JobManager.JobScheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("policy")).Result)
                 {
                     log.InfoFormat("\tFound Job : {0}", jKey.Name);
                     // Matching is by job key, so a schedule that switches between one-time and
@@ -399,7 +399,7 @@ namespace Bralalin
                     if (!s_polSchedules.Any(s => s.BuildJobKey() == jKey.Name))
                     {
                         log.InfoFormat("DumpCurrentSchedules: Deleting Job {0} {1}", "policy", jKey);
-                        JobManager.JobScheduler.DeleteJob(jKey);
+                        JobManager.JobScheduler.DeleteJob(jKey).Wait();
                     }
                 } // end foreach
             }

@@ -11,7 +11,6 @@ using System.Reflection;
 using System.IO;
 using System.Xml;
 using GVCommon;
-using TimeUtilities;
 using System.Runtime.InteropServices;
 
 namespace Bralalin
