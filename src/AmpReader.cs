@@ -242,6 +242,7 @@ namespace Bralalin
             sbResult.Clear();
             sbError.Clear();
             m_bError = false;
+            m_bCancelled = false;
 
             try
             {
