@@ -423,8 +423,8 @@ namespace Bralalin
             log.Info("Shutdown");
             try
             {
-                this.Stop("unused", true);
                 this.m_PolicyHandler.Clear();
+                this.Stop("unused", true);
                 return 0;
             }
             catch (Exception e)
