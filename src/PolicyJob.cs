@@ -57,7 +57,7 @@ namespace Bralalin
                 log.InfoFormat("PolicyJob: {0} executing policy {1} at {2}", jobkey, policyID, DateTime.Now.ToString("r"));
 
                 string tempId = "";
-                policyExecuter.ExecutePolicy(policyID, parms, user, domain, pass, ref tempId, lastrun, new Guid(schedID), logLevel);
+                policyExecuter.ExecutePolicy(policyID, parms, user, domain, pass, ref tempId, lastrun, new Guid(schedID), int.Parse(interval), logLevel);
 
             }
 
