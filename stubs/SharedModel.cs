@@ -98,6 +98,7 @@ namespace CloudSAAS.Shared.Model
     }
 
     /// <summary>The schedules of a device, with the hash the server gives the whole list.</summary>
+    [XmlRoot("PolicyScheduleCollection")]
     public class PolicyScheduleCollection : List<PolicySchedule>
     {
         [XmlIgnore]
