@@ -398,15 +398,15 @@ namespace Bralalin
                 sbError.AppendLine("Execution was cancelled");
                 log.Info("Execution was cancelled");
 
+                if (m_wi != null)
+                {
+                    m_wi.CancelAsync(m_userState);                    
+                }
+
                 if (m_interactiveRSpace != null)
                 {
                     m_interactiveRSpace.Close();
                     m_interactiveRSpace = null;
-                }
-
-                if (m_wi != null)
-                {
-                    m_wi.CancelAsync(m_userState);                    
                 }
 
                 log.Info("Stop exit");

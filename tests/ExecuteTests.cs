@@ -75,6 +75,21 @@ namespace Bralalin.Tests
         }
 
         [Fact]
+        public void AScriptErrorOrAWorkflowThatCannotLoadFailsThePolicy()
+        {
+            AgentImpl agent = TestSetup.InitializedAgent();
+            string failing = execute(agent, TestSetup.ServerPolicy(TestSetup.Amp("Write-Error 'disk is gone'; $Result = 0")), null);
+            string unloadable = execute(agent, TestSetup.ServerPolicy(TestSetup.Amp("$Result = 0").Replace("RunElements", "NoSuchStep")), null);
+
+            Policy failed = TestSetup.WaitForCompletion(failing);
+            Assert.Contains("disk is gone", failed.Error);
+            Assert.Equal(1, failed.ExitCode);
+            Policy broken = TestSetup.WaitForCompletion(unloadable);
+            Assert.StartsWith("Unknown Error: ", broken.Error);
+            Assert.Equal(1, broken.ExitCode);
+        }
+
+        [Fact]
         public void AnUnknownInstanceIsNotFound()
         {
             AgentImpl agent = TestSetup.InitializedAgent();
@@ -91,7 +106,9 @@ namespace Bralalin.Tests
         public void StopCancelsTheRunningPolicyAndLaterPoliciesRunAgain()
         {
             AgentImpl agent = TestSetup.InitializedAgent();
-            string sleeping = execute(agent, TestSetup.ServerPolicy(TestSetup.Amp("Start-Sleep -Seconds 60; $Result = 0")), null);
+            Guid scheduleId = Guid.NewGuid();
+            string sleeping = "";
+            agent.ExecutePolicy(TestSetup.ServerPolicy(TestSetup.Amp("Start-Sleep -Seconds 60; $Result = 0")).ToString(), null, null, null, null, ref sleeping, null, scheduleId);
             waitUntilRunning(sleeping);
 
             Assert.Equal(0, agent.Stop(sleeping, true));
@@ -99,6 +116,7 @@ namespace Bralalin.Tests
             Policy stopped = TestSetup.WaitForCompletion(sleeping);
             Assert.Contains("Execution was cancelled", stopped.Error);
             Assert.Equal(1, stopped.ExitCode);
+            Assert.Contains(sleeping + " " + scheduleId + " Cancelled", File.ReadAllText(Path.Combine(TestSetup.ServerDir, "policystatus.log")));
             string next = execute(agent, TestSetup.ServerPolicy(TestSetup.Amp("$Result = 0")), null);
             Policy completed = TestSetup.WaitForCompletion(next);
             Assert.Equal(0, completed.ExitCode);
