@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using CloudSAAS.Shared.Model;
 using PolicyExecutor;
 using Quartz;
@@ -150,7 +152,7 @@ namespace Bralalin.Tests
         }
 
         [Fact]
-        public void ParametersRoundTripAndACloneKeepsThemButNotTheLastRun()
+        public void ScheduleXmlKeepsTheParametersAndACloneKeepsThemButNotTheLastRun()
         {
             Schedule original = schedule(PolicyScheduleRecurrenceType.RECURRENCE_EVERYDAY, ps =>
                 ps.Parameters = new List<PolicyScheduleParameter> { new PolicyScheduleParameter { Name = "Folder", Value = "/tmp" } });
@@ -164,6 +166,12 @@ namespace Bralalin.Tests
             Assert.Equal("/tmp", clone.Parameters.Single().Value);
             Assert.Equal(original.PolicyScheduleId, clone.PolicyScheduleId);
             Assert.Equal(PolicyScheduler.NullXml, clone.LastRun);
+
+            StringWriter xml = new StringWriter();
+            new XmlSerializer(typeof(List<Schedule>)).Serialize(xml, new List<Schedule> { original });
+            ScheduleCollection read = (ScheduleCollection)new XmlSerializer(typeof(ScheduleCollection)).Deserialize(new StringReader(xml.ToString()));
+            Assert.Equal(original.PolicyScheduleId, read.Single().PolicyScheduleId);
+            Assert.Equal("/tmp", read.Single().Parameters.Single().Value);
         }
     }
 }
