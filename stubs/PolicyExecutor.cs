@@ -94,13 +94,13 @@ namespace PolicyExecutor
         {
             string name = (string)argument.Attribute("Name");
             string direction = (string)argument.Attribute("Direction");
-            string parameter;
+            string parameter = null;
             bool fromParameter = string.Equals(direction, "In", StringComparison.OrdinalIgnoreCase) && Params.TryGetValue(name, out parameter);
             return new ScriptArgument
             {
                 Name = name,
                 Direction = direction,
-                Value = fromParameter ? Params[name] : (string)argument.Attribute("Value"),
+                Value = fromParameter ? parameter : (string)argument.Attribute("Value"),
                 ShowValue = (bool?)argument.Attribute("ShowValue") ?? true,
                 LinkedPropertyName = (string)argument.Attribute("LinkedPropertyName")
             };
