@@ -208,7 +208,7 @@ namespace PolicyExecutor
                 {
                     return;
                 }
-                foreach (ScriptArgument argument in element.Arguments.Where(a => a.Direction == "In"))
+                foreach (ScriptArgument argument in element.Arguments.Where(a => string.Equals(a.Direction, "In", StringComparison.OrdinalIgnoreCase)))
                 {
                     runspace.SessionStateProxy.SetVariable(argument.Name, argument.Value);
                 }
@@ -232,7 +232,7 @@ namespace PolicyExecutor
                         InteractiveProxy.RaiseException(error.ToString());
                     }
                 }
-                foreach (ScriptArgument argument in element.Arguments.Where(a => a.Direction == "Out"))
+                foreach (ScriptArgument argument in element.Arguments.Where(a => string.Equals(a.Direction, "Out", StringComparison.OrdinalIgnoreCase)))
                 {
                     argument.Result = runspace.SessionStateProxy.GetVariable(argument.Name);
                 }
