@@ -187,7 +187,7 @@ namespace Bralalin
                                         }
                                     }
                                 }
-                                if (result.BaseObject is ManagementBaseObject)
+                                else if (result.BaseObject is ManagementBaseObject)
                                 {
                                     ManagementBaseObject mgbase = result.BaseObject as ManagementBaseObject;
 
@@ -200,19 +200,20 @@ namespace Bralalin
                                             sb.AppendLine(p.Name + " :  " + p.Value.ToString());
                                     }
                                 }
-                                if (result.BaseObject is Array)
+                                else if (result.BaseObject is Array)
                                 {
                                     Array arr = result.BaseObject as Array;
 
-                                    foreach (string key in arr)
+                                    // Each item on its own line, an empty line for a null item.
+                                    foreach (object key in arr)
                                     {
-                                        if (arr != null)
+                                        if (key != null)
                                         {
-                                            sb.AppendLine(key + ' ' + arr.ToString());
+                                            sb.AppendLine(key.ToString());
                                         }
                                         else
                                         {
-                                            sb.AppendLine(key + ' ');
+                                            sb.AppendLine("");
                                         }
                                     }
                                 }
@@ -228,8 +229,8 @@ namespace Bralalin
         }
 
         /// <summary>
-        /// Does nothing without a Policy. At the top level only ForeachObject and IfElseObject are
-        /// walked. Every other element, including IfObj, is printed directly.
+        /// Does nothing without a Policy. At the top level ForeachObject, IfElseObject and IfObj are
+        /// walked. Every other element is printed directly.
         /// </summary>
         private void formatOutput()
         {
@@ -249,6 +250,11 @@ namespace Bralalin
                 else if (se is PolicyExecutor.IfElseObject)
                 {
                     outputIfElseResults(se);
+                    continue;
+                }
+                else if (se is PolicyExecutor.IfObj)
+                {
+                    outputIfResults(se);
                     continue;
                 }
                 else
@@ -413,7 +419,7 @@ namespace Bralalin
                                 }
                             }
                         }
-                        sb.AppendLine(Indent(7) + arg.Name + ": " + strArgValue);
+                        sb.AppendLine(Indent(7) + arg.Name + ": " + ((arg.ShowValue) ? strArgValue : "**********************"));
                     }
                 }
             }
@@ -435,11 +441,11 @@ namespace Bralalin
                         {
                            sb.AppendLine(Indent(7) + arg.Name + ":");
 
-                            if (arg.Name == "Result")
+                            if (arg.Name == "Result" && arg.Result != null)
                             {
                                 // Any non-zero Result is reported as "Failed"; only 0 reads
                                 // "Completed without errors".
-                                sb.AppendLine(Indent(9) + (Convert.ToInt32(arg.Result) == 0 ? "Completed without errors" : "Failed"));
+                                sb.AppendLine(Indent(9) + (getResultValue(arg.Result) == 0 ? "Completed without errors" : "Failed"));
                             }
                             else
                            {
@@ -463,9 +469,8 @@ namespace Bralalin
             if (Policy.ExitCode == 0)
             {
                 Policy.ExitCode = iResultCode;
-                // The stored text depends only on whether the code equals 1. A code of 2 is stored
-                // as exit code 2 but with the text "Success".
-                ResultsStore.SetError(Policy.PolicyInstanceID, iResultCode == 1 ? "Failed" : "Success");
+                // Any non-zero code is stored with the text "Failed".
+                ResultsStore.SetError(Policy.PolicyInstanceID, iResultCode != 0 ? "Failed" : "Success");
                 ResultsStore.SetExitCode(Policy.PolicyInstanceID, iResultCode);
             }
         }
@@ -502,28 +507,27 @@ namespace Bralalin
                                 if (arg.Result is PSObject)
                                 {
                                     // For a DictionaryEntry, "Name" maps to Key and "Value" to
-                                    // Value, read by reflection. Both are cast to String, so a
-                                    // non-string key or value throws here.
+                                    // Value, read by reflection and printed as text.
                                     if (((PSObject)arg.Result).BaseObject is System.Collections.DictionaryEntry)
                                     {
                                         if (string.Compare("Name", arg.LinkedPropertyName) == 0)
                                         {
                                             System.Reflection.PropertyInfo pi = ((PSObject)arg.Result).BaseObject.GetType().GetProperty("Key");
-                                            String propVal = (String)pi.GetValue(((PSObject)arg.Result).BaseObject, null);
+                                            String propVal = Convert.ToString(pi.GetValue(((PSObject)arg.Result).BaseObject, null));
                                             sb.AppendLine(Indent(7) + arg.Name + ": " + propVal);
                                         }
                                         if (string.Compare("Value", arg.LinkedPropertyName) == 0)
                                         {
                                             System.Reflection.PropertyInfo pi = ((PSObject)arg.Result).BaseObject.GetType().GetProperty("Value");
-                                            String propVal = (String)pi.GetValue(((PSObject)arg.Result).BaseObject, null);
+                                            String propVal = Convert.ToString(pi.GetValue(((PSObject)arg.Result).BaseObject, null));
                                             sb.AppendLine(Indent(7) + arg.Name + ": " + propVal);
                                         }
                                     }
                                     else if (((PSObject)arg.Result).BaseObject is ManagementBaseObject)
                                     {
                                         // "Path" prints the whole WMI object's text form. Any
-                                        // other name is looked up as a WMI property, and its Value
-                                        // must be non-null.
+                                        // other name is looked up as a WMI property; a null Value
+                                        // prints as empty.
                                         if (string.Compare("Path", arg.LinkedPropertyName) == 0)
                                         {
                                             sb.AppendLine(Indent(7) + arg.Name + ": " + ((ManagementBaseObject)((PSObject)arg.Result).BaseObject).ToString());
@@ -531,7 +535,7 @@ namespace Bralalin
                                         else
                                         {
                                             PropertyData pdata = ((ManagementBaseObject)((PSObject)arg.Result).BaseObject).Properties[arg.LinkedPropertyName];
-                                            sb.AppendLine(Indent(7) + arg.Name + ": " + pdata.Value.ToString());
+                                            sb.AppendLine(Indent(7) + arg.Name + ": " + pdata.Value);
                                         }
                                     }
                                 }
@@ -581,7 +585,7 @@ namespace Bralalin
                             {
                                 if (arg.Name == "Result")
                                 {
-                                    sb.AppendLine(Indent(9) + (Convert.ToInt32(arg.Result) == 0 ? "Completed without errors" : "Failed"));
+                                    sb.AppendLine(Indent(9) + (getResultValue(arg.Result) == 0 ? "Completed without errors" : "Failed"));
                                 }
                                 else
                                 {
@@ -670,11 +674,12 @@ namespace Bralalin
             // twice a day. The existence check below is what separates such names.
             string strFileName = ResultsDirectory + @"\" + FileName + '_' + DateTime.Now.ToString("MMddyyhhmmss");
             
+            string strBaseName = strFileName;
             int iFileCounter = 1;
-            if (!checkFileName(strFileName))
+            while (!checkFileName(strFileName))
             {
-                // The "_1" suffix is added at most once, and the result is not checked again.
-                strFileName += "_" + iFileCounter.ToString();
+                // "_1", "_2", ... until the name is free.
+                strFileName = strBaseName + "_" + iFileCounter.ToString();
                 iFileCounter++;
             }
             return strFileName + ".txt";

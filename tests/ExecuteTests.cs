@@ -41,6 +41,9 @@ namespace Bralalin.Tests
             string id = null;
             Assert.Equal(0, agent.GetPolicyIdFromInstanceId(found, ref id));
             Assert.Equal(policyId.ToString(), id);
+
+            string wrapped = execute(agent, TestSetup.ServerPolicy(TestSetup.Amp("$Result = Write-Output 0")), null);
+            Assert.Equal("0", TestSetup.ExitCode(TestSetup.WaitForCompletion(wrapped).Results));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Management.Automation;
 using GVCommon;
 using PolicyExecutionEngine;
 using PolicyExecutor;
@@ -37,6 +39,7 @@ namespace Bralalin.Tests
             ResultsHandlerImpl handler = handlerOfStoredPolicy();
 
             handler.OutputObjectResults(element("Log on", input("User", "admin"), input("Password", "secret", false)));
+            handler.outputElementResults(element("Log on again", input("Password", "secret", false)));
 
             Assert.Contains("User: admin", handler.ResultString);
             Assert.Contains("Password: **********************", handler.ResultString);
@@ -57,6 +60,21 @@ namespace Bralalin.Tests
             Assert.Contains("Completed without errors", handler.ResultString);
             handler.Write();
             Assert.Equal("2", TestSetup.ExitCode(ResultsStore.GetResults(handler.Policy.PolicyInstanceID)));
+        }
+
+        [Fact]
+        public void WrappedValuesAreReadAndAMissingResultIsNotReportedAsCompleted()
+        {
+            ResultsHandlerImpl handler = handlerOfStoredPolicy();
+            ScriptArgument entry = new ScriptArgument { Name = "Count", Direction = "In", LinkedPropertyName = "Value", Result = new PSObject(new DictionaryEntry("files", 5)) };
+
+            handler.outputElementResults(element("Missing", new ScriptArgument { Name = "Result", Direction = "Out", Value = "" }));
+            Assert.DoesNotContain("Completed without errors", handler.ResultString);
+
+            handler.outputElementResults(element("Wrapped", new ScriptArgument { Name = "Result", Direction = "Out", Value = "", Result = PSObject.AsPSObject(0) }));
+            handler.OutputObjectResults(element("Entry", entry));
+            Assert.Contains("Completed without errors", handler.ResultString);
+            Assert.Contains("Count: 5", handler.ResultString);
         }
 
         [Fact]
