@@ -147,14 +147,14 @@ namespace Bralalin
                     exception = exception.Trim();
                     if (exception.StartsWith("WARNING"))
                     {
-                        // this is just informational, not an actual error involing script execution. setting m_bError to false.
+                        // this is just informational, not an actual error involing script execution. m_bError keeps an earlier error.
                         isErr = false;
                         Logger.Info("WARNING: A warning has occurred: " + exception, MODULE);
                     }
                 }
             }
 
-            m_bError = isErr;
+            m_bError = m_bError || isErr;
 
             displayException(o);
         }
@@ -177,6 +177,7 @@ namespace Bralalin
             {
                 sbError.AppendLine("An unknown exception has occurred ");
               
+                return;
             }
 
             if (o is PolicyExecutor.PolicyExecutorExceptions.ImpersonationFailedException)
@@ -275,6 +276,7 @@ namespace Bralalin
                 if (m_bCancelled)
                 {
                     harvestResults(m_rh);
+                    return;
                 }
                 else
                 {
@@ -340,7 +342,8 @@ namespace Bralalin
                 m_wi.InvokeCompleted += m_wi_InvokeCompleted;
                 m_wi.InvokeAsync(inputs, m_userState);
                 
-                harvestResults(m_rh);
+                // m_wi_InvokeCompleted closes the runspace and harvests the results
+                return;
             }
             catch (Exception ex)
             {
@@ -355,10 +358,10 @@ namespace Bralalin
                     m_rh.ResultString = pol.Error;
 
                     ResultsStore.SetError(pol.PolicyInstanceID, pol.Error);
-                    harvestResults(m_rh);
 
                     log.Error(string.Format("Failed to Exceute in Run: {0}", ex));
                 }
+                harvestResults(m_rh);
             }
             if (m_interactiveRSpace != null)
             {
@@ -383,7 +386,16 @@ namespace Bralalin
             {
                 log.ErrorFormat("Workflow Finished with Error {0}", e.Error);
                 
+                m_bError = true;
+                displayException(e.Error);
             }
+
+            if (m_interactiveRSpace != null)
+            {
+                m_interactiveRSpace.Close();
+                m_interactiveRSpace = null;
+            }
+            harvestResults(m_rh);
         }
 
         public void Stop()
