@@ -7,7 +7,8 @@ namespace Bralalin
 {
     /// <summary>
     /// Books a PolicyJob for a schedule in the "policy" group, with a trigger made from the
-    /// schedule's start date and recurrence; booking a key that exists replaces job and trigger.
+    /// schedule's start date, recurrence and end date; booking a key that exists replaces job and
+    /// trigger.
     /// </summary>
     public static class JobManager
     {
@@ -57,7 +58,8 @@ namespace Bralalin
 
         private static TriggerBuilder fromStartDate(Schedule schedule)
         {
-            return TriggerBuilder.Create().WithIdentity(schedule.BuildTriggerKey(), GROUP).StartAt(schedule.StartDate);
+            TriggerBuilder trigger = TriggerBuilder.Create().WithIdentity(schedule.BuildTriggerKey(), GROUP).StartAt(schedule.StartDate);
+            return schedule.EndDate == PolicyScheduler.NullXml ? trigger : trigger.EndAt(schedule.EndDate);
         }
 
         private static void bookJob(Schedule schedule, JobDataMap jobDataMap, TriggerBuilder trigger)

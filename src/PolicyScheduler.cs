@@ -81,8 +81,8 @@ namespace Bralalin
                 {
                     log.DebugFormat("Policy Schedule : {3}, policyScheduleId: {0} policyid {1} processSchedules schedule time: {2}", schedule.PolicyScheduleId, schedule.PolicyId.ToString(), schedule.StartDate.ToString(), schedule.ScheduleName);
 
-                    // Skips one-time schedules that already ran, schedules with any end date, and
-                    // jobs already booked whose LastModified is not newer.
+                    // Skips one-time schedules that already ran, schedules whose end date has
+                    // passed, and jobs already booked whose LastModified is not newer.
                     if (!ScheduleRequiresProcessing(schedule)) { continue; }
 
                     // Built before the switch even for on-demand schedules, which then book
@@ -180,12 +180,12 @@ namespace Bralalin
                     // the "first checkin" case.
                     if (schedule.LastRun.CompareTo(NullXml) == 0)
                     {
-                        // Cloned before the flag is cleared so the copy keeps its own
-                        // PolicySchedule; the original's flag is cleared so the original keeps its
-                        // own trigger key while the copy, still flagged, gets the run-once trigger
-                        // key.
+                        // Cloned so the copy has its own PolicySchedule; both flags are cleared so
+                        // a later pass makes no further copy and the original keeps its own
+                        // trigger key, while the copy's NONE type gives it the run-once trigger key.
                         Schedule tmp = (Schedule)schedule.Clone();
                         schedule.RunImmediatleyOnFirstCheckin = false;
+                        tmp.RunImmediatleyOnFirstCheckin = false;
                         // NONE gives the copy a job key ending in True, distinct from the
                         // repeating original's key ending in False, so both jobs can exist at
                         // once.
@@ -338,8 +338,8 @@ namespace Bralalin
                     }
                 }
 
-                // Schedules with an end date are not processed
-                if (schedule.EndDate.CompareTo(NullXml) != 0)
+                // Schedules whose end date has passed are not processed
+                if (schedule.EndDate.CompareTo(NullXml) != 0 && schedule.EndDate <= DateTime.Now)
                 {
                         log.DebugFormat("Job {0} this schedule has ended, WILL NOT PROCESS - end date {1}", jobKey, schedule.EndDate);
                         return false;

@@ -100,6 +100,12 @@ namespace Bralalin.Tests
             process(repeating);
 
             Assert.Equal(new[] { "job_:" + id + ":False", "job_:" + id + ":True" }, bookedJobs());
+
+            // Once the copy has run and its job is gone, a later pass books the same single copy.
+            JobKey copy = new JobKey("job_:" + id + ":True", "policy");
+            JobManager.JobScheduler.DeleteJob(copy).Wait();
+            PolicyScheduler.ProcessSchedules();
+            Assert.Equal("(Run Immediatley) - " + repeating.ScheduleName, JobManager.JobScheduler.GetJobDetail(copy).Result.JobDataMap.GetString("schedulename"));
         }
 
         [Fact]
@@ -123,10 +129,16 @@ namespace Bralalin.Tests
             Schedule ended = schedule(PolicyScheduleRecurrenceType.RECURRENCE_EVERYXMINUTES, ps =>
             {
                 ps.MinuteRecurrence = new PolicyScheduleRecurrenceMinute { EveryXMinutes = 5 };
-                ps.EndDateLocal = START.AddDays(1);
+                ps.EndDateLocal = DateTime.Now.AddDays(-1);
             });
-            process(ranOnce, ended, schedule(PolicyScheduleRecurrenceType.RECURRENCE_ONDEMAND));
-            Assert.Empty(bookedJobs());
+            Schedule ending = schedule(PolicyScheduleRecurrenceType.RECURRENCE_EVERYXHOURS, ps =>
+            {
+                ps.HourlyRecurrence = new PolicyScheduleRecurrenceHourly { EveryXHours = 8 };
+                ps.EndDateLocal = START.AddHours(20);
+            });
+            process(ranOnce, ended, ending, schedule(PolicyScheduleRecurrenceType.RECURRENCE_ONDEMAND));
+            Assert.Equal(new[] { ending.BuildJobKey() }, bookedJobs());
+            Assert.Equal(new[] { START, START.AddHours(8), START.AddHours(16) }, fireTimes(ending, 5));
         }
 
         [Fact]
