@@ -30,7 +30,7 @@ namespace Bralalin
             schedulePolicyHash = currentSchedulePolicyHash;
             customObjectHash = currentCustomObjectHash;
             if(currentSchedulePolicyHash == null){
-            	currentSchedulePolicyHash = String.Empty;
+            	schedulePolicyHash = String.Empty;
             }
 
             EventManager = new DataProviderEventManager();

@@ -196,6 +196,8 @@ namespace Bralalin
             tmp.MonthlyRecurrence = m_ps.MonthlyRecurrence;
             tmp.PolicyHash = m_ps.PolicyHash;
             tmp.PolicyId = m_ps.PolicyId;
+            tmp.PolicyName = m_ps.PolicyName;
+            tmp.PolicyDescription = m_ps.PolicyDescription;
             tmp.PolicyScheduleId = m_ps.PolicyScheduleId;
             tmp.RunOnFirstCheckinForNewDevices = m_ps.RunOnFirstCheckinForNewDevices;
             tmp.ScheduleName = m_ps.ScheduleName;
