@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 
 using System.IO;
 using System.Diagnostics;
+using System.Management.Automation;
 
 namespace Bralalin
 {
@@ -97,7 +98,10 @@ namespace Bralalin
                 try
                 {
                     log.InfoFormat("Starting Agent Update Service");
-                    agentUpdaterService.Start();
+                    if (agentUpdaterService.Status == ServiceControllerStatus.Stopped)
+                    {
+                        agentUpdaterService.Start();
+                    }
                     agentUpdaterService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(5));
                     log.InfoFormat("Agent Update Serveice Running");
                     Thread.Sleep(TimeSpan.FromMinutes(10));
@@ -195,15 +199,25 @@ namespace Bralalin
 
             try
             {
-
+                // Only an installer whose Authenticode signature is valid is run.
+                using (PowerShell shell = PowerShell.Create())
+                {
+                    Signature signature = shell.AddCommand("Get-AuthenticodeSignature").AddParameter("FilePath", installerPath).Invoke<Signature>().FirstOrDefault();
+                    if (signature == null || signature.Status != SignatureStatus.Valid)
+                    {
+                        throw new Exception("The agent installer's signature is not valid: " + (signature == null ? "none" : signature.StatusMessage));
+                    }
+                }
 
                 ProcessStartInfo processInfo = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, @"msiexec"), arguments);
                 processInfo.CreateNoWindow = true;
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 processInfo.UseShellExecute = false;
                 processInfo.RedirectStandardOutput = false;
-                Process process = Process.Start(processInfo);
-                process.WaitForExit();
+                using (Process process = Process.Start(processInfo))
+                {
+                    process.WaitForExit();
+                }
                 
 
                 // Now that process has exited we can start the service.
@@ -216,8 +230,8 @@ namespace Bralalin
                 if (agentUpdaterService.Status == ServiceControllerStatus.Stopped)
                 {
                     log.InfoFormat("Starting Agent Update Service");
+                    agentUpdaterService.Start();
                 }
-                agentUpdaterService.Start();
 
                 
             }
