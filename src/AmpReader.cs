@@ -21,20 +21,14 @@ using CloudSAAS.Shared.Model;
 using System.ServiceProcess;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System;
 using System.Management.Automation.Host;
-using System.Collections.Generic;
 using System.Text;
 using System.Management.Automation.Provider;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.AccessControl;
 using System.Security.Policy;
 using System.Linq;
-using System.IO;
 
-using PolicyExecutor;
-using System.Xml.Linq;
 using System.Timers;
 
 using System.Activities;
@@ -42,7 +36,6 @@ using System.Activities.XamlIntegration;
 
 
 
-using System.Reflection;
 namespace Bralalin
 {
     public class AmpReader : PolicyExecutionEngine.IScriptEvents
