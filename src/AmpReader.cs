@@ -122,7 +122,7 @@ namespace Bralalin
             }
         }
 
-        void interActiveProxy_OnResultsReady(string strTextColor, string strData)
+        void interactiveProxy_OnResultsReady(string strTextColor, string strData)
         {
             sbResult.AppendLine(strData);
         }
@@ -219,7 +219,7 @@ namespace Bralalin
         {
             if (!m_bResultsReg)
             {
-                InteractiveProxy.OnResultsReady += new InteractiveProxy.ResultsReadyDelegate(interActiveProxy_OnResultsReady);
+                InteractiveProxy.OnResultsReady += new InteractiveProxy.ResultsReadyDelegate(interactiveProxy_OnResultsReady);
                 InteractiveProxy.OnException += new InteractiveProxy.ExceptionReadyDelegate(interactiveProxy_OnException);
 
                 m_bResultsReg = true;
@@ -291,37 +291,37 @@ namespace Bralalin
 
                 XDocument ampDoc = XDocument.Parse(pol.Amp);
 
-                var dynamicActivity = ActivityXamlServices.Load(ampDoc.Root.Element(xNamespace + "Activity").CreateReader());
+                var dynamicActivity = (DynamicActivity)ActivityXamlServices.Load(ampDoc.Root.Element(xNamespace + "Activity").CreateReader());
 
                 /* add Properties so we can pass signature inputs as args to activity*/
-                var propList = new DynamicActivityProperty();
-                propList.Name = "PSHost";
-                propList.Type = typeof(InArgument<System.Object>);
-                ((DynamicActivity)dynamicActivity).Properties.Add(propList);
+                var hostProperty = new DynamicActivityProperty();
+                hostProperty.Name = "PSHost";
+                hostProperty.Type = typeof(InArgument<System.Object>);
+                dynamicActivity.Properties.Add(hostProperty);
 
 
-                DynamicActivityProperty propList2 = new DynamicActivityProperty();
-                propList2.Name = "ResHandler";
-                propList2.Type = typeof(System.Activities.InArgument<System.Object>);
-                ((DynamicActivity)dynamicActivity).Properties.Add(propList2);
+                DynamicActivityProperty resHandlerProperty = new DynamicActivityProperty();
+                resHandlerProperty.Name = "ResHandler";
+                resHandlerProperty.Type = typeof(System.Activities.InArgument<System.Object>);
+                dynamicActivity.Properties.Add(resHandlerProperty);
 
-                DynamicActivityProperty propList3 = new DynamicActivityProperty();
-                propList3.Name = "ScriptEvents";
-                propList3.Type = typeof(System.Activities.InArgument<System.Object>);
-                ((DynamicActivity)dynamicActivity).Properties.Add(propList3);
+                DynamicActivityProperty scriptEventsProperty = new DynamicActivityProperty();
+                scriptEventsProperty.Name = "ScriptEvents";
+                scriptEventsProperty.Type = typeof(System.Activities.InArgument<System.Object>);
+                dynamicActivity.Properties.Add(scriptEventsProperty);
 
-                DynamicActivityProperty propList4 = new DynamicActivityProperty();
-                propList4.Name = "Policy";
-                propList4.Type = typeof(System.Activities.InArgument<System.Object>);
-                ((DynamicActivity)dynamicActivity).Properties.Add(propList4);
+                DynamicActivityProperty policyProperty = new DynamicActivityProperty();
+                policyProperty.Name = "Policy";
+                policyProperty.Type = typeof(System.Activities.InArgument<System.Object>);
+                dynamicActivity.Properties.Add(policyProperty);
 
                 var inputs = new Dictionary<string, Object>();
                 inputs.Add("PSHost", psHost);
 
-                DynamicActivityProperty propList5 = new DynamicActivityProperty();
-                propList5.Name = "Runspace";
-                propList5.Type = typeof(System.Activities.InArgument<System.Object>);
-                ((DynamicActivity)dynamicActivity).Properties.Add(propList5);
+                DynamicActivityProperty runspaceProperty = new DynamicActivityProperty();
+                runspaceProperty.Name = "Runspace";
+                runspaceProperty.Type = typeof(System.Activities.InArgument<System.Object>);
+                dynamicActivity.Properties.Add(runspaceProperty);
 
                 m_rh.FileName = pol.PolicyName;
                 m_rh.ResultsDirectory = this.ResultsDirectory;
@@ -494,7 +494,7 @@ namespace Bralalin
         }
 
 
-        private void harvestResults(ResultsHandlerImpl m_rh)
+        private void harvestResults(ResultsHandlerImpl resultsHandler)
         {
             Logger.Info("harvestResults Enter", MODULE);
 
