@@ -144,7 +144,7 @@ namespace Bralalin
 
             try
             {
-                string ampXml5;
+                string ampXml;
                 int nRetVal;
 
                 this.m_policyInstanceId = pbstrPolicyInstanceID;
@@ -156,13 +156,13 @@ namespace Bralalin
                 }
 
                 log.Info("PolicyID: " + strPolicyID);
-                ampXml5 = "nca";
+                ampXml = "nca";
 
-                XElement policy = PolicyManager.Instance.LoadPolicy(Guid.Parse(strPolicyID));
-                if (null == policy)
+                XElement cachedPolicy = PolicyManager.Instance.LoadPolicy(Guid.Parse(strPolicyID));
+                if (null == cachedPolicy)
                 {
                     log.WarnFormat("Cached policy does not exist for policy id: {0}. Need to request from the server.", strPolicyID);
-                    nRetVal = m_dataProvider.GetPolicy(strPolicyID, ref ampXml5);
+                    nRetVal = m_dataProvider.GetPolicy(strPolicyID, ref ampXml);
 
                     if (nRetVal != 0)
                     {
@@ -174,12 +174,12 @@ namespace Bralalin
                 else
                 {
                     log.Debug("Using cached policy.");
-                    ampXml5 = policy.ToString();
+                    ampXml = cachedPolicy.ToString();
                 }
 
-                log.Debug("ExecutePolicy ampXml: " + ampXml5);
+                log.Debug("ExecutePolicy ampXml: " + ampXml);
 
-                if (!AmpVersion.Supported(ampXml5))
+                if (!AmpVersion.Supported(ampXml))
                 {
                     log.Error(" *** ERROR: This amp file is not supported by this agent");
                     return 31011;
@@ -190,11 +190,11 @@ namespace Bralalin
                 log.Info("PolicyInstID: " + instance);
                 pbstrPolicyInstanceID = instance;
 
-                PolicyExecutor.Policy policy2 = null;
+                PolicyExecutor.Policy policy = null;
 
                 try
                 {
-                    policy2 = new Policy(strPolicyID, strParameters, ampXml5, instance, policyScheduleId);
+                    policy = new Policy(strPolicyID, strParameters, ampXml, instance, policyScheduleId);
                 }
                 catch (PolicyExecutor.PolicyExecutorExceptions.StartParametersInvalidException e)
                 {
@@ -211,7 +211,7 @@ namespace Bralalin
                     return 31012;
                 }
 
-                if (policy2 == null)
+                if (policy == null)
                 {
                     log.Error(" *** ERROR: The policy creation failed");
                     return 31013;
@@ -220,22 +220,22 @@ namespace Bralalin
                 if (!string.IsNullOrEmpty(strUser))
                 {
                     log.Info("Credentials provided for User: " + strUser + " Domain: " + strDomain);
-                    policy2.UserName = strUser;
-                    policy2.Domain = strDomain;
-                    policy2.Password = strPwd;
+                    policy.UserName = strUser;
+                    policy.Domain = strDomain;
+                    policy.Password = strPwd;
                 }
 
                 if (policyScheduleId != null)
                 {
-                    policy2.ScheduleInterval = nInterval;
-                    ResultsStore.Add(policyScheduleId.ToString(), policy2);
+                    policy.ScheduleInterval = nInterval;
+                    ResultsStore.Add(policyScheduleId.ToString(), policy);
                 }
 
-                ResultsStore.Add(instance, policy2);
+                ResultsStore.Add(instance, policy);
                 ResultsStore.SetLogLevel(instance, logLevel);
                 ResultsStore.UpdateStatus(instance, PolicyStatus.Started);
-                policy2.LastRun = lastRun;
-                m_PolicyHandler.EnqueuePolicy(policy2);
+                policy.LastRun = lastRun;
+                m_PolicyHandler.EnqueuePolicy(policy);
                 return 0;
             }
             catch (Exception e)
@@ -372,7 +372,6 @@ namespace Bralalin
 
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var name = assembly.GetName();
-            var productVersion = name.Version;
             pbstrVersion = name.Version.ToString(4);
 
             return 0;
