@@ -28,7 +28,7 @@ namespace Bralalin
         {
             try
             {
-                string encodedConfig = AmpReader.EncodeTo64(string.Format("5|100|||"));
+                string encodedConfig = AmpReader.EncodeTo64("5|100|||");
 
                 policyExecuter = new AgentImpl();
                 policyExecuter.Initialize(encodedConfig, "c:\\autologs");
@@ -49,9 +49,7 @@ namespace Bralalin
 
                 if (context.PreviousFireTimeUtc != null)
                 {
-                    DateTimeOffset dt;
-                    dt = context.PreviousFireTimeUtc.Value;
-                    log.InfoFormat("PolicyJob: {0} previousFireTimeUTC {1}", jobkey, dt.ToString("r"));
+                    log.InfoFormat("PolicyJob: {0} previousFireTimeUTC {1}", jobkey, context.PreviousFireTimeUtc.Value.ToString("r"));
                 }
 
                 log.InfoFormat("PolicyJob: {0} executing policy {1} at {2}", jobkey, policyID, DateTime.Now.ToString("r"));
@@ -68,7 +66,7 @@ namespace Bralalin
             return Task.CompletedTask;
         }
 
-        private void getMachineStastics(IJobExecutionContext context)
+        private void getMachineStatistics(IJobExecutionContext context)
         {
             var jobkey = context.JobDetail.Key;
             log.InfoFormat("SimpleJob says: {0} executing at {1}", jobkey, DateTime.Now.ToString("r"));
