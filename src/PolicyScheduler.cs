@@ -183,15 +183,15 @@ namespace Bralalin
                         // Cloned so the copy has its own PolicySchedule; both flags are cleared so
                         // a later pass makes no further copy and the original keeps its own
                         // trigger key, while the copy's NONE type gives it the run-once trigger key.
-                        Schedule tmp = (Schedule)schedule.Clone();
+                        Schedule copy = (Schedule)schedule.Clone();
                         schedule.RunImmediatleyOnFirstCheckin = false;
-                        tmp.RunImmediatleyOnFirstCheckin = false;
+                        copy.RunImmediatleyOnFirstCheckin = false;
                         // NONE gives the copy a job key ending in True, distinct from the
                         // repeating original's key ending in False, so both jobs can exist at
                         // once.
-                        tmp.ScheduleRecurrenceType = PolicyScheduleRecurrenceType.NONE;
-                        tmp.ScheduleName = "(Run Immediatley) - " + tmp.ScheduleName;
-                        flatSchedules.Add(tmp);
+                        copy.ScheduleRecurrenceType = PolicyScheduleRecurrenceType.NONE;
+                        copy.ScheduleName = "(Run Immediatley) - " + copy.ScheduleName;
+                        flatSchedules.Add(copy);
                     }
                 }
                 flatSchedules.Add(schedule);
@@ -247,9 +247,9 @@ namespace Bralalin
                     if (creds != null)
                     {
 
-                        string tmp = System.Text.Encoding.Unicode.GetString(creds);
-                        log.DebugFormat("Custom credentials getstring: {0}", Enumerable.Count(creds).ToString());
-                        log.DebugFormat("Custom credentials getstring length: {0}", tmp.Length);
+                        string decoded = System.Text.Encoding.Unicode.GetString(creds);
+                        log.DebugFormat("Custom credentials getstring: {0}", creds.Length);
+                        log.DebugFormat("Custom credentials getstring length: {0}", decoded.Length);
                     }
                     else
                     {
