@@ -47,10 +47,9 @@ namespace Bralalin
             {
                 try
                 {
-                    DateTime update = value;
                     using (var regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\GridVision", true))
                     {
-                        regKey.SetValue("AgentLastUpdate", update.ToString());
+                        regKey.SetValue("AgentLastUpdate", value.ToString());
                     }
                 }
                 catch (Exception e)
@@ -142,10 +141,10 @@ namespace Bralalin
                     log.InfoFormat("Starting download of latest agent updater. Request: {0}.", downloadURI);
 
                     //Save the file locally
-                    using (Stream oIs = webClient.OpenRead(downloadURI))
-                    using (var oFs = File.Create(installerPath))
+                    using (Stream download = webClient.OpenRead(downloadURI))
+                    using (var installerFile = File.Create(installerPath))
                     {
-                        oIs.CopyTo(oFs);
+                        download.CopyTo(installerFile);
                     }
 
                     log.InfoFormat("Finished download of latest agent. Going to attempt to run installer at path: {0}.", installerPath);

@@ -43,10 +43,10 @@ namespace Bralalin
 
         public void Beat()
         {
-            TimeSpan sincelastHrtbeat = DateTime.Now - lastHeartbeat;
+            TimeSpan sinceLastHeartbeat = DateTime.Now - lastHeartbeat;
 
             lastHeartbeat = DateTime.Now;
-            string strBeat = string.Format("Heartbeat. Time since last heartbeat: {0}.", sincelastHrtbeat.ToString());
+            string strBeat = string.Format("Heartbeat. Time since last heartbeat: {0}.", sinceLastHeartbeat.ToString());
             log.Info(strBeat);
 
             /** If there is no network connection, no point going any further. 
@@ -69,17 +69,17 @@ namespace Bralalin
 
 
 
-            HeartbeatInformation hrtBeatInfo = DataProvider.Core.SystemDetailsHelper.GetHeartbeatInformation(AgentUpdater.AllowsBetaInstallers);
-            HeartbeatResult2 result = m_dataProvider.Heartbeat(schedulePolicyHash, customObjectHash, hrtBeatInfo);
+            HeartbeatInformation heartbeatInfo = DataProvider.Core.SystemDetailsHelper.GetHeartbeatInformation(AgentUpdater.AllowsBetaInstallers);
+            HeartbeatResult2 result = m_dataProvider.Heartbeat(schedulePolicyHash, customObjectHash, heartbeatInfo);
 
             if (result != null && !result.SchedulePolicyHash.Equals(schedulePolicyHash,StringComparison.OrdinalIgnoreCase))
             {
-                log.Info(string.Format("SchedulePolicyHash has changed. Going to get latest schedules."));               
+                log.Info("SchedulePolicyHash has changed. Going to get latest schedules.");               
 
-                PolicyScheduleCollection pscol = m_dataProvider.GetScheduledPolicies();
+                PolicyScheduleCollection schedules = m_dataProvider.GetScheduledPolicies();
 
                 try{
-                	EventManager.CallSchedulePoliciesEvent(pscol);
+                	EventManager.CallSchedulePoliciesEvent(schedules);
                 }catch(Exception ex){
                 	log.Error("Heartbeat - Failed to process scheduled policies.", ex);
                 }
