@@ -178,7 +178,7 @@ namespace Bralalin
         {
             try
             {
-                var bytes = UTF8Encoding.UTF8.GetBytes(elementToHash.ToString(SaveOptions.None).ToString());
+                var bytes = UTF8Encoding.UTF8.GetBytes(elementToHash.ToString(SaveOptions.None));
 
                 System.Security.Cryptography.SHA256 sha = new System.Security.Cryptography.SHA256Managed();
                 byte[] hash = sha.ComputeHash(bytes);

@@ -115,7 +115,7 @@ namespace Bralalin
         /// </summary>
         private string writeTaskOutputFile()
         {
-            string TaskOutput;
+            string taskOutput;
 
             using (StringWriter strWriter = new StringWriter())
             {
@@ -148,10 +148,10 @@ namespace Bralalin
 
                     writer.WriteEndElement();
                     writer.WriteEndDocument();
-                    TaskOutput = strWriter.ToString();
+                    taskOutput = strWriter.ToString();
                 }
             }
-            return TaskOutput;
+            return taskOutput;
         }
 
         private void resultsToString()

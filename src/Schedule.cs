@@ -219,7 +219,7 @@ namespace Bralalin
         #endregion
     }
 
-    #region Útility Classe
+    #region Utility Classes
     /// <summary>
     /// Root name matches what XmlSerializer gives a List&lt;Schedule&gt;, so either shape reads the
     /// same XML.
