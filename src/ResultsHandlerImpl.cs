@@ -415,7 +415,7 @@ namespace Bralalin
                                 DateTime time = (DateTime)arg.Value;
                                 if (time.TimeOfDay.TotalMilliseconds == 0)
                                 {
-                                    strArgValue = ((DateTime)arg.Value).ToShortDateString();
+                                    strArgValue = time.ToShortDateString();
                                 }
                             }
                         }
